@@ -13,7 +13,7 @@ public static class AtomicFile
         {
             using (var stream = new FileStream(temporary, FileMode.CreateNew,
                 FileAccess.Write, FileShare.None))
-            using (var writer = new StreamWriter(stream, leaveOpen: true))
+            using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false), 1024, leaveOpen: true))
             {
                 writer.Write(contents);
                 writer.Flush();

@@ -16,8 +16,9 @@ public static partial class PackageContents
     public const int MaxEntries = 20000;
     public const long MaxExpandedBytes = 32L * 1024 * 1024 * 1024;
 
-    [GeneratedRegex(@"\A(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\.|\z)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    private static readonly Regex ReservedNamePattern = new(@"\A(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\.|\z)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static partial Regex ReservedName();
+    private static partial Regex ReservedName() => ReservedNamePattern;
 
     public static void ValidateProof(PackageContentProof proof)
     {

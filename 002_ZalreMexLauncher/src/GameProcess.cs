@@ -45,7 +45,7 @@ internal sealed class GameProcess(string installDirectory, string dataDirectory)
             if (!path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                 StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Invalid installation manifest path.");
-            await using var stream = File.OpenRead(path);
+            using var stream = File.OpenRead(path);
             var actual = Convert.ToHexString(await SHA256.HashDataAsync(stream));
             // HashDataAsync gives uppercase hex, so the comparison ignores case to accept
             // lowercase manifest entries.

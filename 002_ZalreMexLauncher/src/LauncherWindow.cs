@@ -265,7 +265,7 @@ internal sealed class LauncherWindow : Form
         RefreshButtons();
         try
         {
-            source ??= new SignedUpdateSource(config.WithUserSettings(settings), downloadDirectory: Path.Combine(config.DataDirectory, "downloads"));
+            source ??= new SignedUpdateSource(config.WithUserSettings(settings), downloads: Path.Combine(config.DataDirectory, "downloads"));
             manager ??= new TrustedUpdateManager(source);
             SetStatus("Проверка обновлений...");
             var update = await manager.CheckForUpdatesAsync();
@@ -511,7 +511,7 @@ internal sealed class LauncherWindow : Form
         {
             width = Width,
             height = Height,
-            dpi = DeviceDpi,
+            dpi = (int)CreateGraphics().DpiX,
             clientWidth = ClientSize.Width,
             clientHeight = ClientSize.Height,
             visible = true
