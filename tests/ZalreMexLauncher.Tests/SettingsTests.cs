@@ -84,7 +84,7 @@ public class SettingsTests
     public void ImportOfZipTakesTheCertificateBesideTheProfile()
     {
         using var folder = new TempFolder();
-        var archive = Zip(folder["access.zip"], ("player/me.json", Profile()), ("player/me.cert", "zip-cert"), ("me.cert", "other"));
+        var archive = PackageTests.Zip(folder["access.zip"], ("player/me.json", Profile()), ("player/me.cert", "zip-cert"), ("me.cert", "other"));
         var settings = new ProfileStore(folder["data"]).Import(archive);
         Assert.Equal("zip-cert", File.ReadAllText(System.IO.Path.ChangeExtension(settings.Profile, ".cert")));
     }
@@ -105,9 +105,9 @@ public class SettingsTests
         var padded = Profile() + new string(' ', 70_000);
         var source = reason switch
         {
-            "two profiles" => Zip(folder["a.zip"], ("a.json", Profile()), ("b.json", Profile()), ("a.cert", "c")),
-            "no adjacent certificate" => Zip(folder["a.zip"], ("a/p.json", Profile()), ("p.cert", "c")),
-            "oversized zip entry" => Zip(folder["a.zip"], ("p.json", padded), ("p.cert", "c")),
+            "two profiles" => PackageTests.Zip(folder["a.zip"], ("a.json", Profile()), ("b.json", Profile()), ("a.cert", "c")),
+            "no adjacent certificate" => PackageTests.Zip(folder["a.zip"], ("a/p.json", Profile()), ("p.cert", "c")),
+            "oversized zip entry" => PackageTests.Zip(folder["a.zip"], ("p.json", padded), ("p.cert", "c")),
             "player id" => Loose(folder, Profile(("player_id", "nobody"))),
             "short token" => Loose(folder, Profile(("token", "abc"))),
             "token not hex" => Loose(folder, Profile(("token", new string('g', 64)))),
@@ -127,12 +127,10 @@ public class SettingsTests
         return folder["player.json"];
     }
 
-    internal static string Profile(params (string Name, string Value)[] changes)
+    private static string Profile(params (string Name, string Value)[] changes)
     {
         var profile = new JsonObject { ["player_id"] = Guid.NewGuid().ToString(), ["token"] = Token, ["address"] = "play.example:7777" };
         foreach (var (name, value) in changes) profile[name] = value;
         return profile.ToJsonString();
     }
-
-    private static string Zip(string path, params (string Name, string Text)[] entries) => PackageTests.Zip(path, entries);
 }
