@@ -73,7 +73,7 @@ public sealed class SignedUpdateSource(LauncherConfig config, string? downloads 
         long total = Math.Max(1, missing.Sum(asset => asset.Size)), done = 0;
         foreach (var asset in missing)
         {
-            var file = Path.Combine(downloads, asset.FileName);
+            var file = PrefetchedPath(asset);
             await Download(asset, file + ".partial",
                 percent => progress?.Invoke((int)((done + asset.Size * percent / 100) * 100 / total)), token);
             File.Move(file + ".partial", file, true);
@@ -87,7 +87,7 @@ public sealed class SignedUpdateSource(LauncherConfig config, string? downloads 
     {
         if (downloads is not null && await IsPrefetched(releaseEntry, cancelToken))
         {
-            File.Move(Path.Combine(downloads, releaseEntry.FileName), localFile, true);
+            File.Move(PrefetchedPath(releaseEntry), localFile, true);
             progress(100);
             return;
         }
@@ -96,9 +96,11 @@ public sealed class SignedUpdateSource(LauncherConfig config, string? downloads 
 
     public void Dispose() => http.Dispose();
 
+    private string PrefetchedPath(VelopackAsset asset) => Path.Combine(downloads!, asset.FileName);
+
     private async Task<bool> IsPrefetched(VelopackAsset asset, CancellationToken token)
     {
-        var file = Path.Combine(downloads!, asset.FileName);
+        var file = PrefetchedPath(asset);
         return File.Exists(file) && await SignedFeed.HasSignedHash(file, asset, token);
     }
 
