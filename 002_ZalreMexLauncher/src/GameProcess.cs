@@ -24,7 +24,8 @@ internal sealed class GameProcess(string installDirectory, string dataDirectory)
                 try
                 {
                     var path = process.MainModule?.FileName;
-                    if (path is not null && path.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return true;
+                    if (path is not null && path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
+                        StringComparison.OrdinalIgnoreCase)) return true;
                 }
                 catch (InvalidOperationException) { }
                 catch (System.ComponentModel.Win32Exception) { return true; }

@@ -62,4 +62,20 @@ public class GameProcessTests
         var settings = new UserSettings(fault == "missing certificate" ? folder["player.json"] : "");
         await Assert.ThrowsAsync<InvalidDataException>(() => new GameProcess(root, folder["data"]).Run(settings, true, 30));
     }
+
+    [Theory]
+    [InlineData("install", true)]
+    [InlineData("install-sibling", false)]
+    public void IsRunningCountsOnlyAnEngineRunningFromThisInstall(string engineFolder, bool counted)
+    {
+        using var folder = new TempFolder();
+        var root = Install(folder, "#!/bin/sh\nexit 0\n");
+        // A real binary under the engine's name, since Mono names a script's process after its shell.
+        var engine = System.IO.Path.Combine(folder[engineFolder], Engine);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(engine)!);
+        File.Copy("/bin/sleep", engine, true);
+        using var running = Process.Start(engine, "30")!;
+        try { Assert.Equal(counted, new GameProcess(root, folder["data"]).IsRunning); }
+        finally { running.Kill(); }
+    }
 }
