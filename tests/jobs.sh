@@ -32,6 +32,6 @@ check test-download-only '"state":"downloaded","version":"1.0.1"' "$work/downloa
 check test-update '"state":"applying".*"blockedWhileChildAlive":true' "$work/update.json" --test-update "$work/update.json"
 check update-apply-request 'apply --package .*ZalreMexBeta-1.0.1-full.nupkg' "$work/root/update-requests.log"
 rm "$work/root/packages/"*.nupkg
-check test-background-download '"ok":true.*"blocked":true' "$work/background.json" --test-background-download "$work/background.json"
+check test-background-download '"ok":true.*"blocked":true.*"ready":true' "$work/background.json" --test-background-download "$work/background.json"
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]

@@ -237,7 +237,7 @@ internal static class Program
                 try { await running; } finally { lease.Dispose(); if (preparation is not null) try { await preparation; } catch (OperationCanceledException) when (cancel.IsCancellationRequested) { } }
             }
             if (gameExit != 0 || preparedWhileGameAlive) throw new InvalidOperationException("Background game/update exclusion failed.");
-            AtomicFile.Write(result, JsonSerializer.Serialize(new { ok = true, version = update.TargetFullRelease.Version.ToString(), prepared = true, blocked, mutuallyExclusive = !preparedWhileGameAlive, gameExit, ready=false }));
+            AtomicFile.Write(result, JsonSerializer.Serialize(new { ok = true, version = update.TargetFullRelease.Version.ToString(), prepared = true, blocked, mutuallyExclusive = !preparedWhileGameAlive, gameExit, ready=true }));
             return 0;
         }
         catch (Exception exception) { AtomicFile.Write(result, JsonSerializer.Serialize(new { ok = false, error = exception.Message })); return 1; }
