@@ -78,7 +78,7 @@ public static partial class PackageContents
         // Digest layout per entry, in ordinal name order: 4-byte big-endian name length, UTF-8
         // name, 8-byte big-endian size, then that entry's own SHA-256. Directories contribute the
         // hash of empty content.
-        digest.AppendData(Encoding.ASCII.GetBytes("zip-contents-sha256-v1\0"));
+        digest.AppendData(Encoding.ASCII.GetBytes(Algorithm + "\0"));
         var integer = new byte[8];
         var buffer = new byte[128 * 1024];
         foreach (var (entryPath, entry) in entries)

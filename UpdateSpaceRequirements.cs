@@ -8,11 +8,9 @@ internal static class UpdateSpaceRequirements
     internal static SpaceDemand ExtractedPackage(
         string? packagesDirectory, ZipArchive package)
     {
-        // 32 GiB, the cap on the summed uncompressed entry lengths.
-        const long WindowsGameDiskLimit = 32L * 1024 * 1024 * 1024;
         int entries = package.Entries.Count;
         // An empty archive or one with more than 20,000 entries is rejected before any sizing.
-        if (entries is < 1 or > 20_000)
+        if (entries is < 1 or > PackageContents.MaxEntries)
             throw new InvalidDataException("Invalid package entry count for installation space.");
         long bytes = 0;
         foreach (ZipArchiveEntry entry in package.Entries)
@@ -22,7 +20,7 @@ internal static class UpdateSpaceRequirements
             bytes = checked(bytes + entry.Length);
             // A huge-size or many-entry claim cannot force an oversized
             // staging directory.
-            if (bytes > WindowsGameDiskLimit)
+            if (bytes > PackageContents.MaxExpandedBytes)
                 throw new InvalidDataException("Expanded package is too large.");
         }
         return new(packagesDirectory, bytes, package.Entries.Count);
