@@ -21,11 +21,10 @@ internal static class Program
             // --test-update can run while the parent still holds the single-instance lock.
             if (config.TestMode && args is { Length: 2 } && args[0] == "--test-child")
             {
-                var marker = args[1];
                 // The sleep keeps the child alive long enough for the parent to try, and be
                 // refused, an update apply.
                 Thread.Sleep(8_000);
-                AtomicFile.Write(marker, "child exited normally");
+                AtomicFile.Write(args[1], "child exited normally");
                 return 0;
             }
             // The name is scoped to the current session and built from AppId, so separately
@@ -50,45 +49,38 @@ internal static class Program
                 // --verify-install is the only check mode allowed outside TestMode.
                 if (args is { Length: 2 } && args[0] == "--verify-install")
                 {
-                    var result = args[1];
-                    return VerifyInstall(config,result).GetAwaiter().GetResult();
+                    return VerifyInstall(config, args[1]).GetAwaiter().GetResult();
                 }
                 if (config.TestMode && args is { Length: 2 } && args[0] == "--test-update")
                 {
-                    var result = args[1];
-                    return TestUpdate(config, result).GetAwaiter().GetResult();
+                    return TestUpdate(config, args[1]).GetAwaiter().GetResult();
                 }
                 if (config.TestMode && args is { Length: 2 } && args[0] == "--test-download-only")
                 {
-                    var result = args[1];
-                    return TestUpdate(config, result, true).GetAwaiter().GetResult();
+                    return TestUpdate(config, args[1], true).GetAwaiter().GetResult();
                 }
                 if (config.TestMode && args is { Length: 2 } && args[0] == "--test-background-download")
                 {
-                    var result = args[1];
-                    return TestBackgroundDownload(config, result).GetAwaiter().GetResult();
+                    return TestBackgroundDownload(config, args[1]).GetAwaiter().GetResult();
                 }
                 if (config.TestMode && args is { Length: 2 } && args[0] == "--test-snapshot")
                 {
-                    var result = args[1];
-                    return TestSnapshot(config, result).GetAwaiter().GetResult();
+                    return TestSnapshot(config, args[1]).GetAwaiter().GetResult();
                 }
                 if (config.TestMode && args is { Length: 3 } && args[0] == "--test-import")
                 {
-                    var source = args[1]; var result = args[2];
                     var store = new ProfileStore(config.DataDirectory);
                     // The imported profile is saved with Compatibility set, and the snapshot that
                     // follows reports it as "imported".
-                    store.Save(store.Import(source) with { Compatibility = true });
-                    return TestSnapshot(config, result).GetAwaiter().GetResult();
+                    store.Save(store.Import(args[1]) with { Compatibility = true });
+                    return TestSnapshot(config, args[2]).GetAwaiter().GetResult();
                 }
                 if (config.TestMode && args is { Length: 2 } && args[0] == "--test-ui")
                 {
-                    var screenshot = args[1];
                     var preview = new LauncherWindow(config, true);
                     // BeginInvoke queues the capture after Shown returns, so the window has
                     // painted before the screenshot is taken.
-                    preview.Shown += (_, _) => preview.BeginInvoke(() => preview.CapturePreview(screenshot));
+                    preview.Shown += (_, _) => preview.BeginInvoke(() => preview.CapturePreview(args[1]));
                     Application.Run(preview);
                     return 0;
                 }
@@ -108,7 +100,7 @@ internal static class Program
     {
         try
         {
-            var code = await new GameProcess(AppContext.BaseDirectory, config.DataDirectory).Run(new UserSettings("",false,""),true,120);
+            var code = await new GameProcess(AppContext.BaseDirectory, config.DataDirectory).Run(new UserSettings(),true,120);
             // The checksums and logTail fields are constant values, not results of this run.
             AtomicFile.Write(result,JsonSerializer.Serialize(new { ok=code==0, exit=code, launcher=typeof(Program).Assembly.GetName().Version?.ToString(), checksums=true,logTail=false}));
             return code;
@@ -191,7 +183,7 @@ internal static class Program
             // "not yet downloaded" check below would mean nothing.
             if (File.Exists(target) || File.Exists(target + ".partial")) throw new InvalidOperationException("Background probe needs an unprepared target.");
             var lease = gate.TryEnterGame() ?? throw new InvalidOperationException("Game lease unavailable.");
-            var running = game.Run(new UserSettings("", true, ""), true, 480);
+            var running = game.Run(new UserSettings(Compatibility: true), true, 480);
             Task? preparation = null;
             using var cancel = new System.Threading.CancellationTokenSource();
             var preparedWhileGameAlive = false;

@@ -19,7 +19,7 @@ public sealed class ProfileStore
     /// <summary>
     /// A missing file or a JSON null yields defaults; malformed JSON throws.
     /// </summary>
-    public UserSettings Load() => File.Exists(SettingsPath) ? JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(SettingsPath)) ?? new("") : new("");
+    public UserSettings Load() => File.Exists(SettingsPath) ? JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(SettingsPath)) ?? new() : new();
     public void Save(UserSettings settings) => AtomicFile.Write(SettingsPath, JsonSerializer.Serialize(settings));
 
     public UserSettings Import(string source)
