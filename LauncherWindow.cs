@@ -77,8 +77,8 @@ internal sealed class LauncherWindow : Form
         var title = new Label { Text = "ZALREMEX", Font = new System.Drawing.Font("Segoe UI", 24, System.Drawing.FontStyle.Bold), Dock = DockStyle.Fill };
         // Drops build metadata after '+', so "1.4.7+abc123" shows as "1.4.7". If the attribute is
         // missing, version is null and the subtitle ends with an empty string.
-        string? version = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        string? version = Assembly.GetExecutingAssembly()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             .Split('+')[0];
         var subtitle = new Label { Text = $"12+  ·  BETA  {version}", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleRight, ForeColor = System.Drawing.Color.DimGray };
         layout.Controls.Add(title, 0, 0); layout.Controls.Add(subtitle, 1, 0);
@@ -153,7 +153,7 @@ internal sealed class LauncherWindow : Form
             string? text;
             try
             {
-                text = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, file));
+                text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, file));
             }
             catch
             {

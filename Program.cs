@@ -185,7 +185,7 @@ internal static class Program
             var lease = gate.TryEnterGame() ?? throw new InvalidOperationException("Game lease unavailable.");
             var running = game.Run(new UserSettings(Compatibility: true), true, 480);
             Task? preparation = null;
-            using var cancel = new System.Threading.CancellationTokenSource();
+            using var cancel = new CancellationTokenSource();
             var preparedWhileGameAlive = false;
             var blocked = false;
             var gameExit = -1;
