@@ -24,8 +24,7 @@ internal sealed class GameProcess(string installDirectory, string dataDirectory)
                 try
                 {
                     var path = process.MainModule?.FileName;
-                    if (path is not null && path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
-                        StringComparison.OrdinalIgnoreCase)) return true;
+                    if (path is not null && IsInsideInstall(path)) return true;
                 }
                 catch (InvalidOperationException) { }
                 catch (System.ComponentModel.Win32Exception) { return true; }
@@ -34,17 +33,21 @@ internal sealed class GameProcess(string installDirectory, string dataDirectory)
         return false;
     }
 
+    /// <summary>
+    /// The trailing separator keeps a sibling folder sharing the root's name as a prefix from
+    /// passing.
+    /// </summary>
+    private bool IsInsideInstall(string path) => path.StartsWith(
+        root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+
     public async Task VerifyInstallation()
     {
         using var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "install-manifest.json")));
         foreach (var file in manifest.RootElement.GetProperty("Files").EnumerateObject())
         {
             var path = Path.GetFullPath(Path.Combine(root, file.Name));
-            // The trailing separator keeps a sibling folder sharing the root's name as a prefix
-            // from passing, and rejects manifest names with ".." or absolute paths that leave the
-            // install.
-            if (!path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
-                StringComparison.OrdinalIgnoreCase))
+            // Rejects manifest names with ".." or absolute paths that leave the install.
+            if (!IsInsideInstall(path))
                 throw new InvalidDataException("Invalid installation manifest path.");
             using var stream = File.OpenRead(path);
             var actual = Convert.ToHexString(await SHA256.HashDataAsync(stream));
