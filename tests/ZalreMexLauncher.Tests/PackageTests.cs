@@ -88,10 +88,11 @@ public class PackageTests
     public void SpaceGuardAddsUpDemandsOnOneVolume()
     {
         using var folder = new TempFolder();
-        var half = new DriveInfo(folder.Path).AvailableFreeSpace / 2 + 1;
-        DiskSpaceGuard.Default.Require("one half", new SpaceDemand(folder.Path, half - 2 * DiskSpaceGuard.EntrySlack, 1));
-        Assert.Throws<InsufficientUpdateSpaceException>(() => DiskSpaceGuard.Default.Require("both halves",
-            new SpaceDemand(folder.Path, half, 1), new SpaceDemand(System.IO.Path.Combine(folder.Path, "sub"), half, 1)));
+        // Two thirds each: one alone leaves a third spare, both together pass the free space by a third.
+        var twoThirds = new DriveInfo(folder.Path).AvailableFreeSpace / 3 * 2;
+        DiskSpaceGuard.Default.Require("one share", new SpaceDemand(folder.Path, twoThirds, 1));
+        Assert.Throws<InsufficientUpdateSpaceException>(() => DiskSpaceGuard.Default.Require("both shares",
+            new SpaceDemand(folder.Path, twoThirds, 1), new SpaceDemand(System.IO.Path.Combine(folder.Path, "sub"), twoThirds, 1)));
     }
 
     [Fact]
