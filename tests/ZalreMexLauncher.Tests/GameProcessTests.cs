@@ -75,7 +75,12 @@ public class GameProcessTests
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(engine)!);
         File.Copy("/bin/sleep", engine, true);
         using var running = Process.Start(engine, "30")!;
-        try { Assert.Equal(counted, new GameProcess(root, folder["data"]).IsRunning); }
+        try
+        {
+            // Process.Start can return before the child has taken the engine's name: wait until it is listed under it.
+            SpinWait.SpinUntil(() => Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Engine)).Any(p => p.Id == running.Id), 5000);
+            Assert.Equal(counted, new GameProcess(root, folder["data"]).IsRunning);
+        }
         finally { running.Kill(); }
     }
 }
